@@ -645,7 +645,7 @@ namespace BlobInstallMgr
           throw new Exception("Invalid (empty) license key");
 
         // Create the web request
-        uri = "https://www.obrotec.example/edd-sl";
+        uri = Licensing.SiteAddress + "/edd-sl";
 
         if( !bSecure )
           uri = uri.Replace("https", "http");
@@ -731,7 +731,7 @@ namespace BlobInstallMgr
           throw new Exception("Invalid (empty) license key");
 
         // Create the web request
-        uri = "https://www.obrotec.example/edd-sl";
+        uri = Licensing.SiteAddress + "/edd-sl";
 
         if( !bSecure )
           uri = uri.Replace("https", "http");
@@ -822,7 +822,7 @@ namespace BlobInstallMgr
       try
       {
         // Create the web request
-        uri = "https://www.obrotec.example/edd-sl";
+        uri = Licensing.SiteAddress + "/edd-sl";
 
         if( !bSecure )
           uri = uri.Replace("https", "http");

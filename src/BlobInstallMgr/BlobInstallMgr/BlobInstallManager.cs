@@ -532,7 +532,7 @@ namespace BlobInstallMgr
                 
                 if (String.IsNullOrEmpty(hashValue) && bDownloadMSI)
                 {
-                    String dldinstaller = "https://www.obrotec.example/bin" + @"/" + msifile;
+                    String dldinstaller = Licensing.SiteAddress + "/bin" + @"/" + msifile;
                     blobinstmsi = DownloadFile(dldinstaller, null, msifile, bDisplayUI);
                     hashValue = GetMSIVersion(blobinstmsi, false);
                     if (!String.IsNullOrEmpty(hashValue) &&
@@ -686,7 +686,7 @@ namespace BlobInstallMgr
 
                     if (!bFound)
                     {
-                        String dldpatch = "https://www.obrotec.example/bin" + @"/" + blobmspFile;
+                        String dldpatch = Licensing.SiteAddress + "/bin" + @"/" + blobmspFile;
                         locfile = DownloadFile(dldpatch, null, blobmspFile, bShowMainUI);
                         if (!String.IsNullOrEmpty(locfile) && File.Exists(locfile))
                         {
@@ -1077,7 +1077,7 @@ namespace BlobInstallMgr
         private SKU GetDeploymentTypeFromUser(SKU sku, String prompt)
         {
             // Don't promt for a corporate edition when installing a home edition.
-            uint skuVal = ((uint)sku) & (uint)SKU.SKUMask;
+            uint skuVal = ((uint)sku) & (uint)SKU.EditionMask;
             if (skuVal == (uint)SKU.Home)
             {
                 return (SKU)(((uint)SKU.Home) | ((uint)SKU.SingleUser));
