@@ -105,11 +105,6 @@ namespace BlobInstallMgr
                 MsiCloseHandle(hProduct);
             }
 
-            if (String.IsNullOrEmpty(version) && bDisplayUI)
-            {
-                MessageBox.Show("\"" + msiPath + "\" is not a Blob installation package.", "Cannot Install Blob", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-
             return version;
         }
 
