@@ -687,6 +687,7 @@ namespace BlobInstallMgr
             throw new Exception("Cannot read server response");
 
           xmlresponse = sreader.ReadToEnd();
+          sreader.Close(); // frees the connection for the next request
 
           ValueType ActivationStatus = 0;
           ActivationRecord ar = ProcessLicenseServerResponse(xmlresponse, key, sku, ref ActivationStatus, false);
@@ -773,6 +774,7 @@ namespace BlobInstallMgr
             throw new Exception("Cannot read server response");
 
           xmlresponse = sreader.ReadToEnd();
+          sreader.Close(); // frees the connection for the next request
 
           ValueType ActivationStatus = 0;
           ActivationRecord ar = ProcessLicenseServerResponse(xmlresponse, key, sku, ref ActivationStatus, true);
@@ -864,6 +866,7 @@ namespace BlobInstallMgr
             throw new Exception("Cannot read server response");
 
           xmlresponse = sreader.ReadToEnd();
+          sreader.Close(); // frees the connection for the next request
 
           ValueType ActivationStatus = 0;
           ActivationRecord ar = ProcessLicenseServerResponse(xmlresponse, key, sku, ref ActivationStatus, false);

@@ -20,6 +20,7 @@ namespace BlobInstallMgr.Tests
         public string Products { get { return Path.Combine(Work, "products"); } }
         public string Site = Environment.GetEnvironmentVariable("OBROTEC_SITE");
         private Process process;
+        private readonly StringBuilder output = new StringBuilder();
 
         public Installer()
         {
@@ -55,7 +56,13 @@ namespace BlobInstallMgr.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["MSI_STUB_DIR"] = Products;
             start.EnvironmentVariables["OBROTEC_SITE"] = Site;
+            start.RedirectStandardOutput = true;
+            start.RedirectStandardError = true;
             process = Process.Start(start);
+            process.OutputDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.ErrorDataReceived += (sender, e) => { lock (output) output.AppendLine(e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
         }
 
         public bool HasExited(int seconds = 30)
@@ -146,7 +153,11 @@ namespace BlobInstallMgr.Tests
             while (Window(name) == null)
             {
                 Assert.True(DateTime.Now < end, "No window \"" + name + "\" appeared.");
-                Assert.False(process.HasExited, "The program ended before \"" + name + "\" appeared.");
+                if (process.HasExited)
+                {
+                    process.WaitForExit();
+                    Assert.True(false, "The program ended (" + process.ExitCode + ") before \"" + name + "\" appeared: " + output);
+                }
                 Thread.Sleep(200);
             }
             Thread.Sleep(500);

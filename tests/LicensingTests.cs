@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using BlobInstallMgr;
 using Xunit;
@@ -185,6 +186,7 @@ namespace BlobInstallMgr.Tests
         public void LicenceServerRefusesEveryRequest()
         {
             SKU lite = SKU.Home | SKU.Lite;
+            Stopwatch watch = Stopwatch.StartNew();
             Exception e = Assert.Throws<Exception>(() => Licensing.ActivateKey(HomeFree, lite));
             Assert.Equal("Cannot activate license key \"" + HomeFree + "\".", e.Message);
             e = Assert.Throws<Exception>(() => Licensing.DeactivateKey(HomeFree, lite));
@@ -196,6 +198,7 @@ namespace BlobInstallMgr.Tests
             e = Assert.Throws<Exception>(() => Licensing.ValidateLicenseKeyWithServer("", lite));
             Assert.Equal("Your \"Home Lite\" license key is invalid.", e.Message);
             Assert.Throws<Exception>(() => Licensing.ActivateKey(null, lite));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(60), "A licence request waited for a connection.");
 
             // Free and trial records need no server.
             Licensing.CreateFreeActivationRecord(SKU.Home);
