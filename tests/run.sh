@@ -12,4 +12,4 @@ until [ -s "$site_log" ]; do sleep 0.2; done
 export OBROTEC_SITE=$(head -1 "$site_log") MONO_IOMAP=all
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 runner=$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
-xvfb-run -a -s "-screen 0 1024x768x24" mono "$runner" tests/bin/Debug/net48/BlobInstallMgr.Tests.dll -noshadow -parallel none "$@"
+xvfb-run -a -s "-screen 0 1024x768x24 -noreset" mono "$runner" tests/bin/Debug/net48/BlobInstallMgr.Tests.dll -noshadow -parallel none "$@"
