@@ -76,16 +76,19 @@ namespace BlobInstallMgr.Tests
                 Assert.Equal(45, trial.ExpiresInDays);
 
                 Assert.True(Licensing.ExpireTrialActivationRecord());
-                File.Delete(Path.Combine(installer.Products, Installer.Code));
-                installer.Start("/path", installer.Work);
-                installer.Click("No");
-                installer.Click("Install the Trial version of Blob");
-                installer.Key("Return");
-                installer.WaitFor("Blob Deployment Type");
-                installer.Key("Return");
+                foreach (string sku in new string[] { "Free", "Trial" })
+                {
+                    File.Delete(Path.Combine(installer.Products, Installer.Code));
+                    installer.Start("/path", installer.Work);
+                    installer.Click("No");
+                    installer.Click("Install the " + sku + " version of Blob");
+                    installer.Key("Return");
+                    installer.WaitFor("Blob Deployment Type");
+                    installer.Key("Return");
 
-                Assert.True(installer.HasExited());
-                Assert.Equal("1.0.0", installer.InstalledVersion());
+                    Assert.True(installer.HasExited());
+                    Assert.Equal("1.0.0", installer.InstalledVersion());
+                }
                 Assert.True(Licensing.GetActivationRecord().GetExpiryDate() < DateTime.Today);
             }
         }

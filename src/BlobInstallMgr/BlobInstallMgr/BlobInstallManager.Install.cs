@@ -192,16 +192,12 @@ namespace BlobInstallMgr
             {
                 ActivationRecord ar = Licensing.GetActivationRecord();
                 SKU skuType = sku & SKU.SKUMask;
-                if (skuType == SKU.SKUTYPE_FREE)
+                if ((skuType == SKU.SKUTYPE_FREE) || (skuType == SKU.SKUTYPE_TRIAL))
                 {
-                    ar = Licensing.CreateFreeActivationRecord(sku);
-                }
-                else if (skuType == SKU.SKUTYPE_TRIAL)
-                {
-                    // A trial is kept, never renewed.
+                    // A trial is kept, never renewed: once it has ended it works as Free.
                     if ((ar == null) || ((ar.Sku & SKU.SKUMask) != SKU.SKUTYPE_TRIAL))
                     {
-                        ar = Licensing.CreateTrialActivationRecord(sku);
+                        ar = (skuType == SKU.SKUTYPE_FREE) ? Licensing.CreateFreeActivationRecord(sku) : Licensing.CreateTrialActivationRecord(sku);
                     }
                 }
                 else
