@@ -129,11 +129,11 @@ namespace BlobInstallMgr.Tests
             using (Installer installer = new Installer())
             {
                 Licensing.CreateFreeActivationRecord(SKU.Home);
-                installer.Installed("1.0.0", "{B10B0000-0000-0000-0000-000000000000}");
-                installer.Installed("1.2.0");
+                installer.Installed("1.9.0", "{B10B0000-0000-0000-0000-000000000000}");
+                installer.Installed("1.10.0");
                 installer.Start();
 
-                installer.WaitFor("Version 1.2.0 of Blob \"Home Free\" is currently installed.");
+                installer.WaitFor("Version 1.10.0 of Blob \"Home Free\" is currently installed.");
                 foreach (string choice in new string[] { "Update Blob", "Repair Blob (or update license information)", "Un-Install Blob", "Upgrade to a different or newer major release of Blob" })
                 {
                     Assert.NotNull(installer.Window(choice));

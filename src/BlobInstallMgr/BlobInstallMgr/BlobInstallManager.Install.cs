@@ -19,6 +19,9 @@ namespace BlobInstallMgr
     public partial class BlobInstallManager
     {
         private const uint ERROR_SUCCESS = 0;
+        // Success too: the change is made, and Windows restarts, or must be restarted, to finish it.
+        private const uint ERROR_SUCCESS_REBOOT_INITIATED = 1641;
+        private const uint ERROR_SUCCESS_REBOOT_REQUIRED = 3010;
         private const uint MSIOPENPACKAGEFLAGS_IGNOREMACHINESTATE = 1;
         private const int INSTALLTYPE_DEFAULT = 0;
         private const int INSTALLLEVEL_DEFAULT = 0;
@@ -147,7 +150,7 @@ namespace BlobInstallMgr
         [return: MarshalAs(UnmanagedType.U1)]
         private Boolean CheckInstallerResult(uint err, String action)
         {
-            if (err == ERROR_SUCCESS)
+            if ((err == ERROR_SUCCESS) || (err == ERROR_SUCCESS_REBOOT_INITIATED) || (err == ERROR_SUCCESS_REBOOT_REQUIRED))
             {
                 return true;
             }

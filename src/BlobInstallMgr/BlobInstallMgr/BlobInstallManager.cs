@@ -304,7 +304,7 @@ namespace BlobInstallMgr
                     {
                         maxVer = bi;
                     }
-                    else if (String.Compare(bi.Version, maxVer.Version, true) > 0)
+                    else if (new Version(bi.Version).CompareTo(new Version(maxVer.Version)) > 0)
                     {
                         maxVer = bi;
                     }
