@@ -91,7 +91,7 @@ namespace BlobInstallMgr
         }
 
         // The ProductVersion of a package, or null when the file is no package.
-        private String GetMSIVersion(String msiPath, [MarshalAs(UnmanagedType.U1)] Boolean bDisplayUI)
+        private String GetMSIVersion(String msiPath, Boolean bDisplayUI)
         {
             String version = null;
             uint hProduct;
@@ -112,7 +112,7 @@ namespace BlobInstallMgr
         }
 
         // Downloads url as fileName into folder (a new temporary folder when it is null): the file's path, or null.
-        private String DownloadFile(String url, String folder, String fileName, [MarshalAs(UnmanagedType.U1)] Boolean bDisplayUI)
+        private String DownloadFile(String url, String folder, String fileName, Boolean bDisplayUI)
         {
             try
             {
@@ -147,7 +147,6 @@ namespace BlobInstallMgr
             return null;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean CheckInstallerResult(uint err, String action)
         {
             if ((err == ERROR_SUCCESS) || (err == ERROR_SUCCESS_REBOOT_INITIATED) || (err == ERROR_SUCCESS_REBOOT_REQUIRED))
@@ -180,7 +179,6 @@ namespace BlobInstallMgr
             return detected[0].Version;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean InstallBlob(SKU sku)
         {
             SKU deployment = GetDeploymentTypeFromUser(sku, "Where will you use Blob \"" + Licensing.GetSKUTypeName(sku) + "\"?");

@@ -315,8 +315,7 @@ namespace BlobInstallMgr
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
-        private Boolean SpawnProcess(String path, String args, [MarshalAs(UnmanagedType.U1)] Boolean bWaitForExit)
+        private Boolean SpawnProcess(String path, String args, Boolean bWaitForExit)
         {
             if (!String.IsNullOrEmpty(path))
             {
@@ -349,7 +348,6 @@ namespace BlobInstallMgr
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean IsBlobUIRunning(BlobInstance bi)
         {
             Process[] processlist = null;
@@ -400,7 +398,6 @@ namespace BlobInstallMgr
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean StopActiveProcesses(BlobInstance bi)
         {
             try
@@ -436,8 +433,7 @@ namespace BlobInstallMgr
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
-        private Boolean RestartBackgroundProcesses(BlobInstance bi, [MarshalAs(UnmanagedType.U1)] Boolean bRestartBlobUI)
+        private Boolean RestartBackgroundProcesses(BlobInstance bi, Boolean bRestartBlobUI)
         {
             Boolean bRetVal = true;
             try
@@ -502,7 +498,7 @@ namespace BlobInstallMgr
             return false;
         }
 
-        private String FindBlobMSI([MarshalAs(UnmanagedType.U1)] Boolean bDisplayUI, [MarshalAs(UnmanagedType.U1)] Boolean bDownloadMSI)
+        private String FindBlobMSI(Boolean bDisplayUI, Boolean bDownloadMSI)
         {
             String retVal = null;
             String blobinstmsi = null;
@@ -1100,7 +1096,6 @@ namespace BlobInstallMgr
             }
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean GenerateAnalyticsEvent(String category, String action, String label, String value)
         {
             if (!String.IsNullOrEmpty(category) && !String.IsNullOrEmpty(action) && !String.IsNullOrEmpty(label))
@@ -1158,7 +1153,6 @@ namespace BlobInstallMgr
             return false;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         private Boolean RunningWithAdminPrivileges()
         {
             try
