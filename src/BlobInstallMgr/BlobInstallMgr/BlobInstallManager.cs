@@ -506,7 +506,7 @@ namespace BlobInstallMgr
 
             try
             {
-                String hashValue = null;
+                String msiVersion = null;
 
                 if (!String.IsNullOrEmpty(filePath))
                 {
@@ -523,15 +523,15 @@ namespace BlobInstallMgr
                         }
                     }
 
-                    hashValue = GetMSIVersion(blobinstmsi, false);
+                    msiVersion = GetMSIVersion(blobinstmsi, false);
                 }
                 
-                if (String.IsNullOrEmpty(hashValue) && bDownloadMSI)
+                if (String.IsNullOrEmpty(msiVersion) && bDownloadMSI)
                 {
                     String dldinstaller = Licensing.SiteAddress + "/bin" + @"/" + msifile;
                     blobinstmsi = DownloadFile(dldinstaller, null, msifile, bDisplayUI);
-                    hashValue = GetMSIVersion(blobinstmsi, false);
-                    if (!String.IsNullOrEmpty(hashValue) &&
+                    msiVersion = GetMSIVersion(blobinstmsi, false);
+                    if (!String.IsNullOrEmpty(msiVersion) &&
                         File.Exists(blobinstmsi))
                     {
                         // Update the path to the downloaded location.
@@ -539,13 +539,13 @@ namespace BlobInstallMgr
                     }
                 }
 
-                if (String.IsNullOrEmpty(hashValue))
+                if (String.IsNullOrEmpty(msiVersion))
                 {
                     blobinstmsi = msifile;
-                    hashValue = GetMSIVersion(msifile, false);
+                    msiVersion = GetMSIVersion(msifile, false);
                 }
 
-                if (String.IsNullOrEmpty(hashValue))
+                if (String.IsNullOrEmpty(msiVersion))
                 {
                     try
                     {
@@ -558,13 +558,13 @@ namespace BlobInstallMgr
 
                         if (File.Exists(blobinstmsi))
                         {
-                            hashValue = GetMSIVersion(blobinstmsi, false);
+                            msiVersion = GetMSIVersion(blobinstmsi, false);
                         }
                     }
                     catch { }
                 }
 
-                if (String.IsNullOrEmpty(hashValue))
+                if (String.IsNullOrEmpty(msiVersion))
                 {
                     try
                     {
@@ -581,13 +581,13 @@ namespace BlobInstallMgr
 
                         if (File.Exists(blobinstmsi))
                         {
-                            hashValue = GetMSIVersion(blobinstmsi, false);
+                            msiVersion = GetMSIVersion(blobinstmsi, false);
                         }
                     }
                     catch { }
                 }
 
-                if (!String.IsNullOrEmpty(hashValue) && 
+                if (!String.IsNullOrEmpty(msiVersion) && 
                     !String.IsNullOrEmpty(blobinstmsi) && 
                      File.Exists(blobinstmsi)) 
                 {
