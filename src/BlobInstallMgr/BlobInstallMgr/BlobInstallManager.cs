@@ -94,7 +94,7 @@ namespace BlobInstallMgr
             String texttoshow = null;
             try
             {
-                texttoshow = "BlobInstallMgr" + " has generated an unexpected internal error";
+                texttoshow = "BlobInstallMgr has generated an unexpected internal error";
                 if (e != null)
                 {
                     texttoshow = texttoshow + " (" + e.Message + ")";
@@ -377,7 +377,7 @@ namespace BlobInstallMgr
                                         procFolder = procFolder + "\\";
                                     }
 
-                                    if (File.Exists(procFolder + "Containers" + ".dll"))
+                                    if (File.Exists(procFolder + "Containers.dll"))
                                     {
                                         // Found from the correct folder.
                                         return true;
@@ -414,14 +414,14 @@ namespace BlobInstallMgr
                                 blobFolder = blobFolder + "\\";
                             }
 
-                            string strWiper = blobFolder + "Wiper" + ".exe";
+                            string strWiper = blobFolder + "Wiper.exe";
                             if (!File.Exists(strWiper))
                             {
                                 return false;
                             }
                             else
                             {
-                                string strArgs = "2049B233-37AC-4F17-B238-528331EB6BC7" + " -d";
+                                string strArgs = "2049B233-37AC-4F17-B238-528331EB6BC7 -d";
                                 return SpawnProcess(strWiper, strArgs, true);
                             }
                         }
@@ -450,27 +450,27 @@ namespace BlobInstallMgr
                                 blobFolder = blobFolder + "\\";
                             }
 
-                            String exePath = blobFolder + "Wiper" + ".exe";
-                            String strArgs = "2049B233-37AC-4F17-B238-528331EB6BC7" + " -e";
+                            String exePath = blobFolder + "Wiper.exe";
+                            String strArgs = "2049B233-37AC-4F17-B238-528331EB6BC7 -e";
                             
                             if (!SpawnProcess(exePath, strArgs, true))
                             {
                                 bRetVal = false;
                             }
 
-                            exePath = blobFolder + "Refresher" + ".exe";
+                            exePath = blobFolder + "Refresher.exe";
                             if (!SpawnProcess(exePath, null, false))
                             {
                                 bRetVal = false;
                             }
 
-                            exePath = blobFolder + "SpaceMgr" + ".exe";
+                            exePath = blobFolder + "SpaceMgr.exe";
                             if (!SpawnProcess(exePath, null, false))
                             {
                                 bRetVal = false;
                             }
 
-                            exePath = blobFolder + "TaskManager" + ".exe";
+                            exePath = blobFolder + "TaskManager.exe";
                             if (!SpawnProcess(exePath, null, false))
                             {
                                 bRetVal = false;
@@ -478,7 +478,7 @@ namespace BlobInstallMgr
 
                             if (bRestartBlobUI)
                             {
-                                exePath = blobFolder + "Blob" + ".exe";
+                                exePath = blobFolder + "Blob.exe";
                                 if (!SpawnProcess(exePath, null, false))
                                 {
                                     bRetVal = false;
@@ -502,7 +502,7 @@ namespace BlobInstallMgr
         {
             String retVal = null;
             String blobinstmsi = null;
-            String msifile = (bUpgrade) ? ("DigitalMgr" + ".msi" ) : ("Blob" + ".msi");
+            String msifile = bUpgrade ? "DigitalMgr.msi" : "Blob.msi";
 
             try
             {
@@ -528,7 +528,7 @@ namespace BlobInstallMgr
                 
                 if (String.IsNullOrEmpty(msiVersion) && bDownloadMSI)
                 {
-                    String dldinstaller = Licensing.SiteAddress + "/bin" + @"/" + msifile;
+                    String dldinstaller = Licensing.SiteAddress + "/bin/" + msifile;
                     blobinstmsi = DownloadFile(dldinstaller, null, msifile, bDisplayUI);
                     msiVersion = GetMSIVersion(blobinstmsi, false);
                     if (!String.IsNullOrEmpty(msiVersion) &&
@@ -615,7 +615,7 @@ namespace BlobInstallMgr
 
             try
             {
-                blobmspFile = "Blob" + "v" + curVersion + ".msp";
+                blobmspFile = "Blobv" + curVersion + ".msp";
                 if (!String.IsNullOrEmpty(filePath))
                 {
                     if (File.Exists(filePath))
@@ -682,7 +682,7 @@ namespace BlobInstallMgr
 
                     if (!bFound)
                     {
-                        String dldpatch = Licensing.SiteAddress + "/bin" + @"/" + blobmspFile;
+                        String dldpatch = Licensing.SiteAddress + "/bin/" + blobmspFile;
                         locfile = DownloadFile(dldpatch, null, blobmspFile, bShowMainUI);
                         if (!String.IsNullOrEmpty(locfile) && File.Exists(locfile))
                         {
@@ -764,7 +764,7 @@ namespace BlobInstallMgr
                                      Environment.NewLine + Environment.NewLine +
                                      "We'll continue to install security and bug-fix updates for now, but this can change anytime." +
                                      Environment.NewLine + Environment.NewLine +
-                                     "Please purchase a license from " + "https://www.obrotec.example/products";
+                                     "Please purchase a license from https://www.obrotec.example/products";
                             MessageBox.Show(errStr, "Cannot Validate Blob License", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
 
@@ -938,7 +938,7 @@ namespace BlobInstallMgr
             textBox1.Text = "You will NOT need to enter a license key. Supports restricted browse, search, organize and day-to-day use, but not backup tasks.";
             radioButton2.Text = "Install the Trial version of Blob";
             textBox2.Text = "You will NOT need to enter a license key. " +
-                            "All Blob Premium features will be available for " + 45.ToString() + " days. After that, Blob will continue to work with features " +
+                            "All Blob Premium features will be available for 45 days. After that, Blob will continue to work with features " +
                             "available in the Free version.";
             radioButton3.Text = "Install the Lite version of Blob";
             textBox3.Text = "You WILL need to enter a purchased license key. Supports unlimited browse, search, organize and day-to-day use, but not backup tasks.";
@@ -1055,12 +1055,12 @@ namespace BlobInstallMgr
             String strUsername = Environment.UserName;
             if (String.IsNullOrEmpty(strUsername))
             {
-                showHelpString = "This " + "Blob Installation Manager" + " can only detect Blob installed for the currently logged-in user." +
+                showHelpString = "This Blob Installation Manager can only detect Blob installed for the currently logged-in user." +
                                  Environment.NewLine + Environment.NewLine;
             }
             else if (!bAdmin)
             {
-                showHelpString = "This " + "Blob Installation Manager" + " is running as user \"" + strUsername + "\" and can only " +
+                showHelpString = "This Blob Installation Manager is running as user \"" + strUsername + "\" and can only " +
                                  "detect Blob installed for this account." + Environment.NewLine + Environment.NewLine;
             }
 
@@ -1205,20 +1205,20 @@ namespace BlobInstallMgr
                     // Only relocate this installer when we are operating in the correct folder (obviously).
                     // We do not want to relocate if we are being run from another random location - copied to
                     // as a test for eamples.
-                    if (!File.Exists(srcFolder + "Containers" + ".dll"))
+                    if (!File.Exists(srcFolder + "Containers.dll"))
                     {
                         return;
                     }
-                    if (!File.Exists(srcFolder + "Blob" + ".exe"))
+                    if (!File.Exists(srcFolder + "Blob.exe"))
                     {
                         return;
                     }
-                    if (!File.Exists(srcFolder + "Cataloger" + ".exe"))
+                    if (!File.Exists(srcFolder + "Cataloger.exe"))
                     {
                         return;
                     }
 
-                    String srcFile = srcFolder + "BlobInstallMgr" + ".exe";
+                    String srcFile = srcFolder + "BlobInstallMgr.exe";
                     if (!File.Exists(srcFile))
                     {
                         return;
@@ -1248,7 +1248,7 @@ namespace BlobInstallMgr
                         }
                     }
                     
-                    String dstFile = dstFolder + "BlobInstallMgr" + ".exe";
+                    String dstFile = dstFolder + "BlobInstallMgr.exe";
                     if (File.Exists(dstFile))
                     {
                         try
@@ -1262,7 +1262,7 @@ namespace BlobInstallMgr
                     int extInd = 1;
                     while (File.Exists(dstFile))
                     {
-                        dstFile = dstFolder + "BlobInstallMgr" + "_" + extInd + ".exe";
+                        dstFile = dstFolder + "BlobInstallMgr_" + extInd + ".exe";
                         extInd++;
                         if (extInd > 100000)
                         {
