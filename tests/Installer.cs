@@ -156,7 +156,7 @@ namespace BlobInstallMgr.Tests
                 if (process.HasExited)
                 {
                     process.WaitForExit();
-                    Assert.True(false, "The program ended (" + process.ExitCode + ") before \"" + name + "\" appeared: " + output);
+                    Assert.Fail("The program ended (" + process.ExitCode + ") before \"" + name + "\" appeared: " + output);
                 }
                 Thread.Sleep(200);
             }
